@@ -97,7 +97,7 @@ internal sealed class BPlusTreeBenchmark
         KeyNode<MyInt> node2 = bplustree.FindLeafNode(content2);
         for (int i = 0; i < node2.Keys.Length; i++)
         {
-            if (node2.Keys[i].CompareTo(content2) == 0)
+            if ((node2.Keys[i] != null) && (node2.Keys[i].CompareTo(content2) == 0))
             {
                 return;
             }

@@ -38,33 +38,33 @@ internal sealed class RowInsertBenchmark
             FieldInstance fi = null;
 
             List<FieldInstance> fis = new List<FieldInstance>();
-            // Each column copies its prototype from StorageTests.PrototypesByType. The Id sequence
+            // Each column copies its prototype from StorageTests.FieldBaseByType. The Id sequence
             // 1 to 9 matches the order in which the fields are added to the row.
-            field = new Field((FieldBase)StorageTests.PrototypesByType[DbDataType.Byte]);
+            field = new Field((FieldBase)StorageTests.FieldBaseByType[DbDataType.Byte]);
             field.Id = 1;
             fi = new FieldInstance(field);
             fi.Value = (byte)18;
             fis.Add(fi);
 
-            field = new Field((FieldBase)StorageTests.PrototypesByType[DbDataType.SByte]);
+            field = new Field((FieldBase)StorageTests.FieldBaseByType[DbDataType.SByte]);
             field.Id = 2;
             fi = new FieldInstance(field);
             fi.Value = (sbyte)18;
             fis.Add(fi);
 
-            field = new Field((FieldBase)StorageTests.PrototypesByType[DbDataType.Char]);
+            field = new Field((FieldBase)StorageTests.FieldBaseByType[DbDataType.Char]);
             field.Id = 3;
             fi = new FieldInstance(field);
             fi.Value = 'b';
             fis.Add(fi);
 
-            field = new Field((FieldBase)StorageTests.PrototypesByType[DbDataType.Short]);
+            field = new Field((FieldBase)StorageTests.FieldBaseByType[DbDataType.Short]);
             field.Id = 4;
             fi = new FieldInstance(field);
             fi.Value = (Int16)18;
             fis.Add(fi);
 
-            field = new Field((FieldBase)StorageTests.PrototypesByType[DbDataType.Int]);
+            field = new Field((FieldBase)StorageTests.FieldBaseByType[DbDataType.Int]);
             field.Id = 5;
             fi = new FieldInstance(field);
             // Only the Int and String columns change with i, so they are what tell one row's
@@ -72,19 +72,19 @@ internal sealed class RowInsertBenchmark
             fi.Value = (Int32)i;
             fis.Add(fi);
 
-            field = new Field((FieldBase)StorageTests.PrototypesByType[DbDataType.Long]);
+            field = new Field((FieldBase)StorageTests.FieldBaseByType[DbDataType.Long]);
             field.Id = 6;
             fi = new FieldInstance(field);
             fi.Value = (Int64)18;
             fis.Add(fi);
 
-            field = new Field((FieldBase)StorageTests.PrototypesByType[DbDataType.String]);
+            field = new Field((FieldBase)StorageTests.FieldBaseByType[DbDataType.String]);
             field.Id = 7;
             fi = new FieldInstance(field);
             fi.Value = "xx:" + i.ToString();
             fis.Add(fi);
 
-            field = new Field((FieldBase)StorageTests.PrototypesByType[DbDataType.Date]);
+            field = new Field((FieldBase)StorageTests.FieldBaseByType[DbDataType.Date]);
             field.Id = 8;
             fi = new FieldInstance(field);
             // The Date column keeps the day and drops the time of day, while the DateTime column
@@ -93,7 +93,7 @@ internal sealed class RowInsertBenchmark
             fi.Value = new DateTime(dt.Year, dt.Month, dt.Day);
             fis.Add(fi);
 
-            field = new Field((FieldBase)StorageTests.PrototypesByType[DbDataType.DateTime]);
+            field = new Field((FieldBase)StorageTests.FieldBaseByType[DbDataType.DateTime]);
             field.Id = 9;
             fi = new FieldInstance(field);
             fi.Value = DateTime.Now;
@@ -149,56 +149,56 @@ internal sealed class RowInsertBenchmark
             FieldInstance fi = null;
 
             List<FieldInstance> fis = new List<FieldInstance>();
-            field = new Field((FieldBase)StorageTests.PrototypesByType[DbDataType.Byte]);
+            field = new Field((FieldBase)StorageTests.FieldBaseByType[DbDataType.Byte]);
             field.Id = 1;
             fi = new FieldInstance(field);
             fi.Value = (byte)18;
             fis.Add(fi);
 
-            field = new Field((FieldBase)StorageTests.PrototypesByType[DbDataType.SByte]);
+            field = new Field((FieldBase)StorageTests.FieldBaseByType[DbDataType.SByte]);
             field.Id = 2;
             fi = new FieldInstance(field);
             fi.Value = (sbyte)18;
             fis.Add(fi);
 
-            field = new Field((FieldBase)StorageTests.PrototypesByType[DbDataType.Char]);
+            field = new Field((FieldBase)StorageTests.FieldBaseByType[DbDataType.Char]);
             field.Id = 3;
             fi = new FieldInstance(field);
             fi.Value = 'b';
             fis.Add(fi);
 
-            field = new Field((FieldBase)StorageTests.PrototypesByType[DbDataType.Short]);
+            field = new Field((FieldBase)StorageTests.FieldBaseByType[DbDataType.Short]);
             field.Id = 4;
             fi = new FieldInstance(field);
             fi.Value = (Int16)18;
             fis.Add(fi);
 
-            field = new Field((FieldBase)StorageTests.PrototypesByType[DbDataType.Int]);
+            field = new Field((FieldBase)StorageTests.FieldBaseByType[DbDataType.Int]);
             field.Id = 5;
             fi = new FieldInstance(field);
             fi.Value = (Int32)i;
             fis.Add(fi);
 
-            field = new Field((FieldBase)StorageTests.PrototypesByType[DbDataType.Long]);
+            field = new Field((FieldBase)StorageTests.FieldBaseByType[DbDataType.Long]);
             field.Id = 6;
             fi = new FieldInstance(field);
             fi.Value = (Int64)18;
             fis.Add(fi);
 
-            field = new Field((FieldBase)StorageTests.PrototypesByType[DbDataType.String]);
+            field = new Field((FieldBase)StorageTests.FieldBaseByType[DbDataType.String]);
             field.Id = 7;
             fi = new FieldInstance(field);
             fi.Value = "xx:" + i.ToString();
             fis.Add(fi);
 
-            field = new Field((FieldBase)StorageTests.PrototypesByType[DbDataType.Date]);
+            field = new Field((FieldBase)StorageTests.FieldBaseByType[DbDataType.Date]);
             field.Id = 8;
             fi = new FieldInstance(field);
             DateTime dt = DateTime.Now;
             fi.Value = new DateTime(dt.Year, dt.Month, dt.Day);
             fis.Add(fi);
 
-            field = new Field((FieldBase)StorageTests.PrototypesByType[DbDataType.DateTime]);
+            field = new Field((FieldBase)StorageTests.FieldBaseByType[DbDataType.DateTime]);
             field.Id = 9;
             fi = new FieldInstance(field);
             fi.Value = DateTime.Now;
@@ -252,56 +252,56 @@ internal sealed class RowInsertBenchmark
             FieldInstance fi = null;
 
             List<FieldInstance> fis = new List<FieldInstance>();
-            field = new Field((FieldBase)StorageTests.PrototypesByType[DbDataType.Byte]);
+            field = new Field((FieldBase)StorageTests.FieldBaseByType[DbDataType.Byte]);
             field.Id = 1;
             fi = new FieldInstance(field);
             fi.Value = (byte)18;
             fis.Add(fi);
 
-            field = new Field((FieldBase)StorageTests.PrototypesByType[DbDataType.SByte]);
+            field = new Field((FieldBase)StorageTests.FieldBaseByType[DbDataType.SByte]);
             field.Id = 2;
             fi = new FieldInstance(field);
             fi.Value = (sbyte)18;
             fis.Add(fi);
 
-            field = new Field((FieldBase)StorageTests.PrototypesByType[DbDataType.Char]);
+            field = new Field((FieldBase)StorageTests.FieldBaseByType[DbDataType.Char]);
             field.Id = 3;
             fi = new FieldInstance(field);
             fi.Value = 'b';
             fis.Add(fi);
 
-            field = new Field((FieldBase)StorageTests.PrototypesByType[DbDataType.Short]);
+            field = new Field((FieldBase)StorageTests.FieldBaseByType[DbDataType.Short]);
             field.Id = 4;
             fi = new FieldInstance(field);
             fi.Value = (Int16)18;
             fis.Add(fi);
 
-            field = new Field((FieldBase)StorageTests.PrototypesByType[DbDataType.Int]);
+            field = new Field((FieldBase)StorageTests.FieldBaseByType[DbDataType.Int]);
             field.Id = 5;
             fi = new FieldInstance(field);
             fi.Value = (Int32)i;
             fis.Add(fi);
 
-            field = new Field((FieldBase)StorageTests.PrototypesByType[DbDataType.Long]);
+            field = new Field((FieldBase)StorageTests.FieldBaseByType[DbDataType.Long]);
             field.Id = 6;
             fi = new FieldInstance(field);
             fi.Value = (Int64)18;
             fis.Add(fi);
 
-            field = new Field((FieldBase)StorageTests.PrototypesByType[DbDataType.String]);
+            field = new Field((FieldBase)StorageTests.FieldBaseByType[DbDataType.String]);
             field.Id = 7;
             fi = new FieldInstance(field);
             fi.Value = "xx:" + i.ToString();
             fis.Add(fi);
 
-            field = new Field((FieldBase)StorageTests.PrototypesByType[DbDataType.Date]);
+            field = new Field((FieldBase)StorageTests.FieldBaseByType[DbDataType.Date]);
             field.Id = 8;
             fi = new FieldInstance(field);
             DateTime dt = DateTime.Now;
             fi.Value = new DateTime(dt.Year, dt.Month, dt.Day);
             fis.Add(fi);
 
-            field = new Field((FieldBase)StorageTests.PrototypesByType[DbDataType.DateTime]);
+            field = new Field((FieldBase)StorageTests.FieldBaseByType[DbDataType.DateTime]);
             field.Id = 9;
             fi = new FieldInstance(field);
             fi.Value = DateTime.Now;

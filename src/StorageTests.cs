@@ -162,7 +162,8 @@ internal sealed class StorageTests
         Table oTable = new Table(@"C:\testdatabase\Persons.dat", FileAccess.ReadWrite, FileShare.Read);
         for (int i = 0; i < 100000; i++)
         {
-            object[] m_fieldValues = { 100L, "First" + i.ToString(), "Last", "M", i };
+            // Each row carries ID i, so the range below holds rows 50001 to 99999.
+            object[] m_fieldValues = { (long)i, "First" + i.ToString(), "Last", "M", i };
             oTable.Insert(m_fieldNames, m_fieldValues, out offset);
         }
 
@@ -695,7 +696,8 @@ internal sealed class StorageTests
         object[] m_strValues = { 100, "OO LastName", (short)28, (float)34.56 }; ;
         oTable.Insert(m_strFieldNames, m_strValues, out offset);
 
-        Condition oCondition = new Condition("ID", 1L, ConditionOperator.Equal);
+        // Both rows hold ID 100, so the query finds them.
+        Condition oCondition = new Condition("ID", 100L, ConditionOperator.Equal);
         List<Row> oRows = oTable.Query(oCondition);
         Row orow = oRows[0];
 

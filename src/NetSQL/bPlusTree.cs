@@ -7,8 +7,8 @@ namespace NetSQL
 
         public BPlusTree()
         {
-            // The root is built with the flag off, so its Keys and Children arrays are left null
-            // by the KeyNode constructor.
+            // The root is built with the flag off, so it is an internal node with both its Keys
+            // and its Children arrays.
             _root = new KeyNode<Type>(false);
         }
 
@@ -33,8 +33,9 @@ namespace NetSQL
 
         public void Insert(Type data)
         {
-            // Initial Set
-            if (_root.Keys[0] == null)
+            // Initial Set, on a root that has never had children. A root left with no keys by
+            // deletes keeps its one child, which Insert below descends into.
+            if (_root.Keys[0] == null && _root.Children[0] == null)
             {
                 _root.Keys[0] = data;
                 _root.Children[0] = new KeyNode<Type>(true);
@@ -147,10 +148,9 @@ namespace NetSQL
             SortArray(tempArray);
 
             // Populate two new children
-            for (var i = 0; i < 5; ++i)
+            for (var i = 0; i < 4; ++i)
             {
-                // With the example above, the left leaf keeps a,b,c, and slots 3 and 4 are
-                // cleared.
+                // With the example above, the left leaf keeps a,b,c, and slot 3 is cleared.
                 if (i < 3)
                 {
                     currentLeaf.Keys[i] = tempArray[i];
@@ -463,11 +463,13 @@ namespace NetSQL
                         }
 
                         // Fix Parent 
-                        for (var i = myIndex; i < node.Keys.Length - 1; ++i)
+                        for (var i = myIndex; i < node.Keys.Length; ++i)
                         {
                             node.Parent.Keys[i - 1] = node.Parent.Keys[i];
                             node.Parent.Children[i] = node.Parent.Children[i + 1];
                         }
+                        node.Parent.Keys[node.Keys.Length - 1] = default;
+                        node.Parent.Children[node.Keys.Length] = null;
 
                         var parentKeyCount = GetKeyCount(node.Parent);
                         // A parent left with no keys is rebalanced as an internal node.
@@ -490,6 +492,8 @@ namespace NetSQL
                             node.Parent.Keys[i] = node.Parent.Keys[i + 1];
                             node.Parent.Children[i + 1] = node.Parent.Children[i + 2];
                         }
+                        node.Parent.Keys[node.Keys.Length - 1] = default;
+                        node.Parent.Children[node.Keys.Length] = null;
 
                         var parentKeyCount = GetKeyCount(node.Parent);
                         if (parentKeyCount <= 0)
@@ -610,41 +614,48 @@ namespace NetSQL
                 leftSiblingTRY2KeyCount = GetKeyCount(leftSibling);
             }
 
-            if (myIndex < 3)
+            if (myIndex < 3 && node.Parent.Children[myIndex + 1] != null)
             {
                 rightSibling = node.Parent.Children[myIndex + 1];
                 rightSiblingTRY2KeyCount = GetKeyCount(rightSibling);
             }
 
-            // Rotate right. The left sibling's largest key goes up as the separator, and its last
-            // child moves to the front of node.
+            // Rotate right. The parent's separator comes down to the front of node with the left
+            // sibling's last child, and the left sibling's largest key goes up as the separator.
             if (leftSiblingTRY2KeyCount > 1)
             {
                 var largestValue = leftSibling.Keys[leftSiblingTRY2KeyCount - 1];
                 var recycleChild = leftSibling.Children[leftSiblingTRY2KeyCount];
+                leftSibling.Keys[leftSiblingTRY2KeyCount - 1] = default;
+                leftSibling.Children[leftSiblingTRY2KeyCount] = null;
 
-                node.Parent.Keys[myIndex - 1] = largestValue;
                 node.Children[mySize + 1] = node.Children[mySize];
                 for (var i = mySize; i > 0; --i)
                 {
                     node.Children[i] = node.Children[i - 1];
                     node.Keys[i] = node.Keys[i - 1];
                 }
-                node.Keys[0] = largestValue;
+                node.Keys[0] = node.Parent.Keys[myIndex - 1];
+                node.Parent.Keys[myIndex - 1] = largestValue;
                 node.Children[0] = recycleChild;
                 recycleChild.Parent = node;
                 success = true;
             }
 
-            // Rotate left using the right sibling's key and child at its last used position.
+            // Rotate left. The parent's separator comes down to the end of node with the right
+            // sibling's first child, and the right sibling's first key goes up as the separator.
             if (!success && rightSiblingTRY2KeyCount > 1)
             {
-                var smallestValue = rightSibling.Keys[rightSiblingTRY2KeyCount - 1];
+                var smallestValue = rightSibling.Keys[0];
+                var recycleChild = rightSibling.Children[0];
+                Array.Copy(rightSibling.Keys, 1, rightSibling.Keys, 0, rightSibling.Keys.Length - 1);
+                Array.Copy(rightSibling.Children, 1, rightSibling.Children, 0, rightSibling.Children.Length - 1);
+                rightSibling.Keys[rightSibling.Keys.Length - 1] = default;
+                rightSibling.Children[rightSibling.Children.Length - 1] = null;
 
-                var recycleChild = rightSibling.Children[rightSiblingTRY2KeyCount];
+                node.Keys[mySize] = node.Parent.Keys[myIndex];
                 node.Parent.Keys[myIndex] = smallestValue;
                 node.Children[mySize + 1] = recycleChild;
-                node.Keys[mySize] = smallestValue;
                 recycleChild.Parent = node;
 
                 success = true;

@@ -30,17 +30,16 @@ namespace NetSQL
             }
         }
         /// <summary>
-        /// Creates a new KeyNode safety containing children.
+        /// Creates a new KeyNode with its four key slots: a leaf, with Children null, when init is
+        /// true, and an internal node with five child slots when it is false.
         /// </summary>
         public KeyNode(bool init)
         {
-            // With init false, both Children and Keys stay null, and callers must allocate them
-            // before use.
-            if (init)
+            if (!init)
             {
                 this.Children = new KeyNode<Type>[5];
-                this.Keys = new Type[4];
             }
+            this.Keys = new Type[4];
         }
 
         /// <summary>

@@ -1,0 +1,13 @@
+namespace NetSQL
+{
+    /// <summary>
+    /// Settings shared by the whole process.
+    /// </summary>
+    public static class GlobalState
+    {
+        /// <summary>
+        /// The page size in bytes that a RowStore is made with.
+        /// </summary>
+        public static long SeedValue = 65536;
+    }
+}
