@@ -9,18 +9,18 @@ namespace NetSQL.Utils
     /// <summary>
     /// Locks a region of a table file for one writer at a time, until disposed. On Linux
     /// FileStream.Lock keeps other processes out but not a second handle of this process, so the
-    /// region is also taken in a lock of this process, keyed by the file's full path and the
+    /// region is also held in a set of this process, keyed by the file's full path and the
     /// region. Without synchronized access nothing is locked.
     /// </summary>
     public class MyLockfile : IDisposable
     {
-        static Dictionary<string, SemaphoreSlim> s_Regions = new Dictionary<string, SemaphoreSlim>();
+        static HashSet<string> s_HeldRegions = new HashSet<string>();
 
         FileStream m_Fs;
         long m_Position;
         long m_Length;
         bool m_SynchronizedAccess;
-        SemaphoreSlim m_Region;
+        string m_Region;
         bool m_Locked;
 
         public MyLockfile(FileStream fs, ulong position, ulong length, bool synchronizedAccess)
@@ -42,20 +42,19 @@ namespace NetSQL.Utils
                 return true;
             }
 
-            string key = Path.GetFullPath(m_Fs.Name) + ":" + m_Position + ":" + m_Length;
-            lock (s_Regions)
-            {
-                if (!s_Regions.TryGetValue(key, out m_Region))
-                {
-                    m_Region = new SemaphoreSlim(1, 1);
-                    s_Regions[key] = m_Region;
-                }
-            }
-
+            m_Region = Path.GetFullPath(m_Fs.Name) + ":" + m_Position + ":" + m_Length;
             Stopwatch watch = Stopwatch.StartNew();
-            if (!m_Region.Wait(millisecondsTimeout))
+            lock (s_HeldRegions)
             {
-                return false;
+                while (!s_HeldRegions.Add(m_Region))
+                {
+                    long left = millisecondsTimeout - watch.ElapsedMilliseconds;
+                    if (left <= 0)
+                    {
+                        return false;
+                    }
+                    Monitor.Wait(s_HeldRegions, (int)left);
+                }
             }
 
             while (true)
@@ -71,7 +70,7 @@ namespace NetSQL.Utils
                     // Another process holds the region.
                     if (watch.ElapsedMilliseconds >= millisecondsTimeout)
                     {
-                        m_Region.Release();
+                        Release();
                         return false;
                     }
                     Thread.Sleep(1);
@@ -85,7 +84,16 @@ namespace NetSQL.Utils
             {
                 m_Locked = false;
                 m_Fs.Unlock(m_Position, m_Length);
-                m_Region.Release();
+                Release();
+            }
+        }
+
+        void Release()
+        {
+            lock (s_HeldRegions)
+            {
+                s_HeldRegions.Remove(m_Region);
+                Monitor.PulseAll(s_HeldRegions);
             }
         }
     }
