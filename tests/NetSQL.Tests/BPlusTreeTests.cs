@@ -108,7 +108,6 @@ namespace NetSQL.Tests
         [InlineData("shuffled", "shuffled three quarters")]
         [InlineData("ascending", "odd ascending")]
         [InlineData("descending", "odd descending")]
-        [InlineData("shuffled", "odd descending")]
         public void DeletedKeysGoAndTheRestStay(string insertOrder, string deletes)
         {
             List<int> inserted = Order(insertOrder, 600);

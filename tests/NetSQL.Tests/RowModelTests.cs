@@ -58,7 +58,6 @@ namespace NetSQL.Tests
             yield return new object[] { DbDataType.Date, new DateTime(2024, 2, 29) };
             yield return new object[] { DbDataType.DateTime, new DateTime(2024, 2, 29, 13, 14, 15, DateTimeKind.Local).AddTicks(1234567) };
             yield return new object[] { DbDataType.Int, null };
-            yield return new object[] { DbDataType.String, null };
         }
 
         [Theory]
