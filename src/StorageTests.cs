@@ -74,8 +74,8 @@ internal sealed class StorageTests
     }
 
     /// <summary>
-    /// Same setup as InsertAndUpdateRows. The update here is driven by Condition objects instead of
-    /// a condition string.
+    /// Same setup as InsertAndUpdateRows, but row i carries ID i. The update here is driven by
+    /// Condition objects instead of a condition string.
     /// </summary>
     public void UpdateWithConditions()
     {
@@ -86,7 +86,8 @@ internal sealed class StorageTests
         Table oTable = new Table(@"C:\testdatabase\Persons.dat", FileAccess.ReadWrite, FileShare.Read);
         for (int i = 0; i < 100; i++)
         {
-            object[] m_fieldValues = { 100L, "First" + i.ToString(), "Last", "M", i };
+            // Each row carries ID i, so the range below holds rows 50 to 74.
+            object[] m_fieldValues = { (long)i, "First" + i.ToString(), "Last", "M", i };
             oTable.Insert(m_fieldNames, m_fieldValues, out offset);
         }
         string[] m_fildNames = { "FirstName", "LastName", "Age" };
@@ -660,7 +661,7 @@ internal sealed class StorageTests
         string[] UpdateFieldNames = { "FirstName", "LastName", "Age", "Float" };
         // The values pair by position with UpdateFieldNames: index 0 goes to FirstName, 1 to
         // LastName, 2 to Age and 3 to Float.
-        object[] UpdateValues = { 1, "UpdatedFirstName", 7, (float)12.34 };
+        object[] UpdateValues = { "UpdatedFirstName", "UpdatedLastName", 7, (float)12.34 };
         oTable.UpdateRecord(UpdateFieldNames, UpdateValues, offset);
         // Reuses the same arrays, changing only the FirstName value before the second update of
         // the same offset.
@@ -963,8 +964,8 @@ internal sealed class StorageTests
     }
 
     /// <summary>
-    /// Compares two field instances. Two null values count as equal. Otherwise Length, Type and Id
-    /// must all match before the values are compared.
+    /// Compares two field instances. Two null values count as equal, one null value and one not as
+    /// unequal. Otherwise Length, Type and Id must all match before the values are compared.
     /// </summary>
     public bool FieldInstancesEqual(FieldInstance foRowOriginal, FieldInstance foFieldInstanceRowIdRestored)
     {
@@ -976,6 +977,10 @@ internal sealed class StorageTests
             returnvalue = true;
             return returnvalue;
         }
+
+        // One null value and one not are unequal.
+        if (foRowOriginal.Value == null || foFieldInstanceRowIdRestored.Value == null)
+            return false;
 
         // First Equate all fields
         returnvalue = (foRowOriginal.Length == foFieldInstanceRowIdRestored.Length && foRowOriginal.Type == foFieldInstanceRowIdRestored.Type && foRowOriginal.Id == foFieldInstanceRowIdRestored.Id);

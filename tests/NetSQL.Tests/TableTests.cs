@@ -307,6 +307,31 @@ namespace NetSQL.Tests
         }
 
         [Fact]
+        public void StorageDriversQueryAndUpdateTheRowsTheyName()
+        {
+            string folder = TestFiles.NewFolder();
+            string file = Path.Combine(folder, @"C:\testdatabase\Persons.dat");
+            Process program = TestFiles.StartProgram(folder, "StorageTests.QueryWithRangeConditions", "StorageTests.InsertAndQueryByCondition", "StorageTests.UpdateWithConditions");
+            Assert.Equal("StorageTests.QueryWithRangeConditions: done\nStorageTests.InsertAndQueryByCondition: done\nStorageTests.UpdateWithConditions: done", program.StandardOutput.ReadToEnd().Trim());
+            using (Table table = new Table(file))
+            {
+                List<Row> rows = table.Query();
+                Assert.Equal(100, rows.Count);
+                Assert.All(rows, r => Assert.Equal((long)r["ID"].Value >= 50 && (long)r["ID"].Value < 75 ? "UpdatedFirstName1" : "First" + r["ID"].Value, r["FirstName"].Value));
+            }
+
+            program = TestFiles.StartProgram(folder, "StorageTests.UpdateAndQueryFirstRow");
+            Assert.Equal("StorageTests.UpdateAndQueryFirstRow: done", program.StandardOutput.ReadToEnd().Trim());
+            using (Table table = new Table(file))
+            {
+                Row row = table.GetRecord(0);
+                Assert.Equal("SecondRecord", row["FirstName"].Value);
+                Assert.Equal("UpdatedLastName", row["LastName"].Value);
+                Assert.Equal((short)7, row["Age"].Value);
+            }
+        }
+
+        [Fact]
         public void LockExcludesOtherHandlesUnlessAccessIsUnsynchronized()
         {
             string file;
