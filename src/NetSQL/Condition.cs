@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Collections;
+using System.Text.RegularExpressions;
 using NetSQL.Utils;
 
 namespace NetSQL
@@ -29,6 +30,10 @@ namespace NetSQL
         /// so "a='x y'" splits only at '=' and the quoted branch reads the rest.
         /// </summary>
         private static char[] k_ConditionDelimiters = { ' ', '\t', '=', '!', '>', '<', ')', '(' };
+        /// <summary>
+        /// Splits an in-list at the commas that stand outside quotes, so 'a,b' stays one item.
+        /// </summary>
+        private static string k_InListSeparator = ",(?=(?:[^']*'[^']*')*[^']*$)";
         /// <summary>
         /// Builds a tree whose children alternate operand, logical operator, operand, for example
         /// "a=1 and (b&gt;2 or c&lt;3)" gives root children [a=1, and, group], where the group
@@ -62,17 +67,17 @@ namespace NetSQL
                 if (cur >= strCond.Length)
                     break;
 
-                // "and" is matched only when at least one character follows it, so a trailing
-                // "and" is read as a column name instead.
+                // A trailing "and" or "or" is matched too, and the condition is then rejected as
+                // incomplete.
                 if (cur + 2 < strCond.Length)
                 {
-                    // The keyword is matched by prefix, not as a whole word, so a column whose
-                    // name starts with "and" or "or" is taken as an operator.
+                    // The keyword must end at a space, tab, '(' or the end of the text, so a column
+                    // whose name starts with "and" or "or" stays a column name.
                     if (strCond[cur] == 'a' || strCond[cur] == 'A')
                     {
                         if (strCond[cur + 1] == 'n' || strCond[cur + 1] == 'N')
                         {
-                            if (strCond[cur + 2] == 'd' || strCond[cur + 2] == 'D')
+                            if ((strCond[cur + 2] == 'd' || strCond[cur + 2] == 'D') && (cur + 3 == strCond.Length || " \t(".IndexOf(strCond[cur + 3]) >= 0))
                             {
                                 logicalOperator = LogicalOperator.And;
                                 cur += 3;
@@ -81,13 +86,13 @@ namespace NetSQL
                     }
                 }
 
-                // This test also runs after "and" matched and moved cur, so "andor" sets Or over
-                // And and consumes five characters.
+                // This test also runs after "and" matched and moved cur, but cur then stands on
+                // the space, tab or '(' that ended "and", so it does not match.
                 if (cur + 1 < strCond.Length)
                 {
                     if (strCond[cur] == 'o' || strCond[cur] == 'O')
                     {
-                        if (strCond[cur + 1] == 'r' || strCond[cur + 1] == 'R')
+                        if ((strCond[cur + 1] == 'r' || strCond[cur + 1] == 'R') && (cur + 2 == strCond.Length || " \t(".IndexOf(strCond[cur + 2]) >= 0))
                         {
                             logicalOperator = LogicalOperator.Or;
                             cur += 2;
@@ -230,6 +235,13 @@ namespace NetSQL
                     while (cur < strCond.Length && (strCond[cur] == ' ' || strCond[cur] == '\t'))
                         ++cur;
 
+                    // An operator with no value after it is an error.
+                    if (cur >= strCond.Length)
+                    {
+                        Logger.WriteError("Error parsing condition '{0}': '{1}'", strCond, cur);
+                        throw new MyDbException("Error parsing condition " + cur.ToString());
+                    }
+
                     string strValue = null;
                     if (condOp == ConditionOperator.In)
                     {
@@ -260,10 +272,10 @@ namespace NetSQL
                     }
                     else if (strCond[cur] == '\'')
                     {
-                        // A quoted value is copied into a fixed buffer of 1024 characters, with
+                        // A quoted value is copied into a buffer as long as the input, with
                         // escapes removed. A backslash before a quote keeps the quote, so 'it\'s'
                         // yields it's. An unclosed quote takes the rest of the input.
-                        char[] buf = new char[1024];
+                        char[] buf = new char[strCond.Length];
                         int writePos = 0;
 
                         ++cur;
@@ -374,6 +386,29 @@ namespace NetSQL
                     throw new MyDbException("Unknown column: " + cond.FieldName);
                 }
 
+                // In holds true when the value equals an item of the list. The items are read as
+                // GetLeafCondition reads them and each is tested as Equal.
+                if (cond.ConditionalOperator == ConditionOperator.In)
+                {
+                    foreach (string item in Regex.Split(cond.COValue.ToString(), k_InListSeparator))
+                    {
+                        string val = item.Trim();
+                        if (val.Length == 0)
+                            continue;
+                        if (field.Type == DbDataType.String && val[0] == '\'')
+                            val = val.Substring(1, val.Length - 1);
+                        if (field.Type == DbDataType.String && val.Length > 0 && val[val.Length - 1] == '\'')
+                            val = val.Substring(0, val.Length - 1);
+
+                        Node<Condition> equal = new Node<Condition>(new Condition(cond.FieldName, val, ConditionOperator.Equal));
+                        EvaluateConditionalOperators(equal, row);
+                        res = res || (bool)equal.Data.Result;
+                    }
+
+                    cond.Result = res;
+                    return;
+                }
+
                 try 
                 { 
                     // The stored value is unboxed to the exact CLR type for its DbDataType. The
@@ -386,8 +421,7 @@ namespace NetSQL
                         {
                             byte lhs = (byte) field.Value;
                             byte rhs = Convert.ToByte(cond.COValue.ToString());
-                            // Like and In are not handled in any branch, so res stays false for
-                            // them here.
+                            // Like is handled for strings only, so res stays false for it here.
                             switch (cond.ConditionalOperator)
                             {
                                 case ConditionOperator.Equal:
@@ -626,6 +660,24 @@ namespace NetSQL
                                     cmp = string.Compare(lhs, rhs);
                                     res = (cmp <= 0);
                                     break;
+                                // Like matches as GetLeafCondition renders it, without regard to
+                                // case: '%' at both ends tests containment, a trailing one the
+                                // start, a leading one the end, and none equality.
+                                case ConditionOperator.Like:
+                                    if (lhs != null)
+                                    {
+                                        string text = lhs.ToUpper();
+                                        string pattern = rhs.ToUpper();
+                                        if (pattern.Length > 1 && pattern[0] == '%' && pattern[pattern.Length - 1] == '%')
+                                            res = text.Contains(pattern.Substring(1, pattern.Length - 2));
+                                        else if (pattern.EndsWith('%'))
+                                            res = text.StartsWith(pattern.Substring(0, pattern.Length - 1), StringComparison.Ordinal);
+                                        else if (pattern.StartsWith('%'))
+                                            res = text.EndsWith(pattern.Substring(1), StringComparison.Ordinal);
+                                        else
+                                            res = (text == pattern);
+                                    }
+                                    break;
                             }
                             break;
                         }
@@ -825,10 +877,10 @@ namespace NetSQL
                 if (val[val.Length-1] == ')')
                     val = val.Substring(0, val.Length - 1);
 
-                // Items are split on commas only, so a quoted string containing a comma becomes
-                // two items. Each item becomes NAME=value, and the items are joined by OR inside
-                // one parenthesis: "in (1,2)" gives "(A=1 OR A=2)".
-                string[] operands = val.Split(new char[]{','});
+                // Items are split on the commas outside quotes. Each item becomes NAME=value, and
+                // the items are joined by OR inside one parenthesis: "in (1,2)" gives
+                // "(A=1 OR A=2)".
+                string[] operands = Regex.Split(val, k_InListSeparator);
 
                 foreach (string operand in operands)
                 {
@@ -888,7 +940,7 @@ namespace NetSQL
                         // STARTWITH or ENDWITH, and with no '%' the comparison is plain equality.
                         // Both sides are upper-cased, so the match is case-insensitive: "%ab%"
                         // gives UPPER(A) INSTR 'AB'. An empty pattern throws on indexing.
-                        if (val[0] == '%' && val[val.Length-1] == '%')
+                        if (val.Length > 1 && val[0] == '%' && val[val.Length-1] == '%')
                         {
                             oper = "INSTR";
                             strVal = val.Substring(1, val.Length - 2);

@@ -37,7 +37,16 @@ namespace NetSQL
             // The stream must be open before OpenTable, which reads the table through mFs.
             OpenFile(mfileAccess, mfileShare);
 
-            OpenTable(mFs, mbSynchronizedTableAccess);
+            try
+            {
+                OpenTable(mFs, mbSynchronizedTableAccess);
+            }
+            catch
+            {
+                // A file that holds no table keeps no handle open.
+                Dispose();
+                throw;
+            }
         }
 
         public Table(String dbFile, FileAccess access, FileShare share)
@@ -53,7 +62,16 @@ namespace NetSQL
             mfileShare = share;
             OpenFile(mfileAccess, mfileShare);
 
-            OpenTable(mFs, mbSynchronizedTableAccess);
+            try
+            {
+                OpenTable(mFs, mbSynchronizedTableAccess);
+            }
+            catch
+            {
+                // A file that holds no table keeps no handle open.
+                Dispose();
+                throw;
+            }
         }
 
         public void Dispose()
@@ -64,6 +82,7 @@ namespace NetSQL
                 mFs.Flush();
                 mFs.Close();
                 mFs.Dispose();
+                mFs = null;
             }
         }
 
@@ -491,7 +510,7 @@ namespace NetSQL
                         // ending, "abc%" the start, and plain "abc" whole-string equality, so
                         // "%abc%" matches "xABCy".
                         case ConditionOperator.Like :
-                            if (iv.StartsWith("%") && iv.EndsWith("%"))
+                            if (iv.Length > 1 && iv.StartsWith("%") && iv.EndsWith("%"))
                             {
                                 bRetVal = v.ToUpper().Contains(iv.Substring(1, iv.Length - 2).ToUpper());
                             }
@@ -760,13 +779,19 @@ namespace NetSQL
                     // move the record to another number.
                     fi.Value = idValue;
                     b = r.Serialize();
+                    // As in Insert, the record must stay shorter than its slot.
+                    if (b.Length >= RecordSize)
+                    {
+                        Logger.Log("更新记录太大; ID={0}", idValue);
+                        return 0;
+                    }
                     mFs.Seek(addr, SeekOrigin.Begin);
                     mFs.Write(b, 0, b.Length);
                     mFs.Flush();
                 }
             }
             // Returns 1 when the record was written and 0 on any failure, including a failed lock,
-            // a missing record or a rejected value.
+            // a missing record, a rejected value or a record too big for its slot.
             return (bRetVal == false) ? 0 : 1;
         }
 
@@ -845,6 +870,11 @@ namespace NetSQL
                         }
 
                         b = r.Serialize();
+                        if (b.Length >= RecordSize)
+                        {
+                            Logger.Log("更新记录太大：{0}", r.ToString());
+                            return retVal;
+                        }
                         mFs.Seek(recordStartAddr, SeekOrigin.Begin);
                         mFs.Write(b, 0, b.Length);
                         retVal++;
@@ -974,6 +1004,11 @@ namespace NetSQL
                             }
 
                             b = r.Serialize();
+                            if (b.Length >= RecordSize)
+                            {
+                                Logger.Log("更新记录太大：{0}", r.ToString());
+                                return retVal;
+                            }
                             mFs.Seek(recordStartAddr, SeekOrigin.Begin);
                             mFs.Write(b, 0, b.Length);
                             retVal++;
@@ -1057,20 +1092,20 @@ namespace NetSQL
                             break;
                         case DbDataType.Short:
                             {
-                                // int and long values are narrowed to Int16 only inside the tested
-                                // range. A value that is not converted keeps its type and fails
-                                // the Int16 check below.
+                                // int and long values are narrowed to Int16 only inside Int16's
+                                // range, bounds and 0 included. A value that is not converted
+                                // keeps its type and fails the Int16 check below.
                                 if (fv.GetType() == typeof(int))//convert int type value to short type.
                                 {
                                     int v = (int)fv;
-                                    if ((v > 0) && (v < 32767)) fv = Convert.ToInt16(v);
-                                    if ((v < 0) && (v > -32768)) fv = Convert.ToInt16(v);
+                                    if ((v >= 0) && (v <= 32767)) fv = Convert.ToInt16(v);
+                                    if ((v < 0) && (v >= -32768)) fv = Convert.ToInt16(v);
                                 }
                                 if (fv.GetType() == typeof(long))//convert long type value to short type.
                                 {
                                     long v = (long)fv;
-                                    if ((v > 0) && (v < 32767)) fv = Convert.ToInt16(v);
-                                    if ((v < 0) && (v > -32768)) fv = Convert.ToInt16(v);
+                                    if ((v >= 0) && (v <= 32767)) fv = Convert.ToInt16(v);
+                                    if ((v < 0) && (v >= -32768)) fv = Convert.ToInt16(v);
                                 }
 
                                 if (fv.GetType() != typeof(Int16))
@@ -1083,8 +1118,8 @@ namespace NetSQL
                         case DbDataType.Int:
                             {
                                 // short values are widened to Int32, and long values are narrowed
-                                // only inside the tested range. Anything else fails the Int32
-                                // check.
+                                // only inside Int32's range, bounds and 0 included. Anything else
+                                // fails the Int32 check.
                                 if (fv.GetType() == typeof(short))//convert short type value to int type.
                                 {
                                     fv = Convert.ToInt32(fv.ToString());
@@ -1093,8 +1128,8 @@ namespace NetSQL
                                 if (fv.GetType() == typeof(long))//convert long type value to int type.
                                 {
                                     long v = (long)fv;
-                                    if ((v > 0) && (v < 2147483647)) fv = Convert.ToInt32(v);
-                                    if ((v < 0) && (v > -2147483648)) fv = Convert.ToInt32(v);
+                                    if ((v >= 0) && (v <= 2147483647)) fv = Convert.ToInt32(v);
+                                    if ((v < 0) && (v >= -2147483648)) fv = Convert.ToInt32(v);
                                 }
 
                                 if (fv.GetType() != typeof(Int32))

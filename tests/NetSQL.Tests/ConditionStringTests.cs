@@ -96,6 +96,7 @@ namespace NetSQL.Tests
             {
                 Assert.Equal(2, table.UpdateRecord(new[] { "Name" }, new object[] { "old" }, "Age >= 35"));
                 Assert.Equal("1,3", RecNos(table.Query("Name = 'old'")));
+                Assert.Equal(0, table.UpdateRecord(new[] { "Name" }, new object[] { new string('x', 90) }, "ID = 1"));
                 Assert.Equal(5, table.UpdateRecord(new[] { "Age" }, new object[] { 1 }, (string)null));
                 Assert.Equal("0,1,2,3,4", RecNos(table.Query("Age = 1")));
             }

@@ -36,6 +36,17 @@ namespace NetSQL.Tests
             Assert.Equal(ConditionOperator.Less, group.Children[2].Data.ConditionalOperator);
         }
 
+        [Fact]
+        public void ParseKeepsColumnNamesThatBeginWithAndOrOr()
+        {
+            Node<Condition> root = Condition.Parse("orders=1 and(android>2)or x=3");
+
+            Assert.Equal("orders", root.Children[0].Data.FieldName);
+            Assert.Equal(LogicalOperator.And, root.Children[1].Data.LogicalOperator);
+            Assert.Equal("android", root.Children[2].Children[0].Data.FieldName);
+            Assert.Equal(LogicalOperator.Or, root.Children[3].Data.LogicalOperator);
+        }
+
         [Theory]
         [InlineData("and a=1")]
         [InlineData("a=1)")]
@@ -56,6 +67,9 @@ namespace NetSQL.Tests
         [InlineData("Count = 7 or Size = 12", true)]
         [InlineData("Count = 8 or Size = 1 and Name = 'x'", false)]
         [InlineData("Count = 7 or (Size = 12 and Name = 'abc')", true)]
+        [InlineData("Name like '%B%'", true)]
+        [InlineData("Count in (1, 8)", true)]
+        [InlineData("Name in ('x', 'abc')", true)]
         public void EvaluateThenRollupGivesTheConditionsValue(string condition, bool expected)
         {
             Node<Condition> root = Condition.Parse(condition);

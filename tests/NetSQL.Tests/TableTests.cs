@@ -128,6 +128,8 @@ namespace NetSQL.Tests
                 Assert.Equal("Bob", second["Name"].Value);
                 Assert.Null(second["ID"].Value);
                 Assert.Null(second["Age"].Value);
+                Assert.True(table.Insert(new[] { "Age" }, new object[] { 0 }, out id));
+                Assert.Equal((short)0, table.GetRecord(3)["Age"].Value);
             }
         }
 
@@ -161,6 +163,7 @@ namespace NetSQL.Tests
 
                 Assert.Equal(new long[] { 2, 3, 4 }, Ids(table.Query(new Condition("ID", 2, ConditionOperator.GreaterOrEqual))));
                 Assert.Null(table.Query(new Condition("Nope", 2, ConditionOperator.Equal)));
+                Assert.Equal(new long[] { 0, 1, 2, 3, 4 }, Ids(table.Query(new Condition("Name", "%", ConditionOperator.Like))));
 
                 Condition[] range = { new Condition("ID", 1, ConditionOperator.Greater), new Condition("Age", 30, ConditionOperator.LessOrEqual) };
                 Assert.Equal(new long[] { 2, 3 }, Ids(table.Query(range, LogicalOperator.And)));
@@ -178,6 +181,7 @@ namespace NetSQL.Tests
             {
                 Assert.Equal(1, table.UpdateRecord(new[] { "Name", "Age", "RecNo" }, new object[] { "zed", 99, 3L }, 2));
                 Assert.Equal(0, table.UpdateRecord(new[] { "Name" }, new object[] { "x" }, 4));
+                Assert.Equal(0, table.UpdateRecord(new[] { "Name" }, new object[] { new string('x', 90) }, 1));
 
                 List<Row> rows = table.Query();
                 Assert.Equal(4, rows.Count);
@@ -196,6 +200,8 @@ namespace NetSQL.Tests
             {
                 Condition[] range = { new Condition("ID", 1, ConditionOperator.GreaterOrEqual), new Condition("ID", 3, ConditionOperator.Less) };
                 Assert.Equal(2, table.UpdateRecord(new[] { "Name" }, new object[] { "mid" }, range, LogicalOperator.And));
+                Condition[] fourth = { new Condition("ID", 4, ConditionOperator.Equal) };
+                Assert.Equal(0, table.UpdateRecord(new[] { "Name" }, new object[] { new string('x', 90) }, fourth, LogicalOperator.Or));
 
                 List<Row> rows = table.Query();
                 Assert.Equal(new object[] { "n0", "mid", "mid", "n3", "n4", "n5" }, rows.ConvertAll(r => r["Name"].Value));
