@@ -25,12 +25,12 @@ internal sealed class RowInsertBenchmark
 
     public void InsertAndVerifyLargeBatch()
     {
-        // The previous SeedValue is saved and then restored at the end. It is not restored if an
+        // The previous PageSize is saved and then restored at the end. It is not restored if an
         // exception is thrown, which would leave the larger value for later tests.
-        long pagesize = GlobalState.SeedValue;
-        // The large batch runs with SeedValue raised to 500240. The small batch keeps the current
+        long pagesize = GlobalState.PageSize;
+        // The large batch runs with PageSize raised to 500240. The small batch keeps the current
         // value.
-        GlobalState.SeedValue = 500240;
+        GlobalState.PageSize = 500240;
         RowStore t = new RowStore();
         for (int i = 0; i < 10000; i++)
         {
@@ -137,7 +137,7 @@ internal sealed class RowInsertBenchmark
         }
 
         t.Dispose();
-        GlobalState.SeedValue = pagesize;
+        GlobalState.PageSize = pagesize;
     }
 
     public void InsertAndVerifySmallBatch()
@@ -242,8 +242,8 @@ internal sealed class RowInsertBenchmark
     /// </summary>
     public void InsertUpdateAndVerifyRows()
     {
-        long pagesize = GlobalState.SeedValue;
-        GlobalState.SeedValue = 500240;
+        long pagesize = GlobalState.PageSize;
+        GlobalState.PageSize = 500240;
         Row r1 = null, r2 = null, r3 = null;
         RowStore t = new RowStore();
         for (int i = 0; i < 10000; i++)
@@ -383,6 +383,6 @@ internal sealed class RowInsertBenchmark
         }
 
         t.Dispose();
-        GlobalState.SeedValue = pagesize;
+        GlobalState.PageSize = pagesize;
     }
 }

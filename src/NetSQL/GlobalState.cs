@@ -8,6 +8,6 @@ namespace NetSQL
         /// <summary>
         /// The page size in bytes that a RowStore is made with.
         /// </summary>
-        public static long SeedValue = 65536;
+        public static long PageSize = 65536;
     }
 }

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace NetSQL
 {
     /// <summary>
-    /// Keeps row buffers by key in memory pages of GlobalState.SeedValue bytes, the value when the
+    /// Keeps row buffers by key in memory pages of GlobalState.PageSize bytes, the value when the
     /// store is made. A buffer is copied into the last page, or a new one when it does not fit;
     /// inserting under a key again points the key at the new copy.
     /// </summary>
@@ -18,7 +18,7 @@ namespace NetSQL
 
         public RowStore()
         {
-            m_PageSize = GlobalState.SeedValue;
+            m_PageSize = GlobalState.PageSize;
         }
 
         /// <summary>

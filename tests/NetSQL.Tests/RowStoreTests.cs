@@ -5,7 +5,7 @@ using Xunit;
 namespace NetSQL.Tests
 {
     /// <summary>
-    /// One class, so that the tests that set GlobalState.SeedValue never run at the same time.
+    /// One class, so that the tests that set GlobalState.PageSize never run at the same time.
     /// </summary>
     public class RowStoreTests
     {
@@ -17,19 +17,19 @@ namespace NetSQL.Tests
         [Fact]
         public void BenchmarkAndSortDriversRun()
         {
-            long pageSize = GlobalState.SeedValue;
+            long pageSize = GlobalState.PageSize;
             RowInsertBenchmark.RunAll();
             SortingTests.RunSortTests();
-            Assert.Equal(pageSize, GlobalState.SeedValue);
+            Assert.Equal(pageSize, GlobalState.PageSize);
         }
 
         [Fact]
         public void BuffersComeBackByKeyAndALaterInsertReplaces()
         {
-            long pageSize = GlobalState.SeedValue;
-            GlobalState.SeedValue = 64;
+            long pageSize = GlobalState.PageSize;
+            GlobalState.PageSize = 64;
             RowStore store = new RowStore();
-            GlobalState.SeedValue = pageSize;
+            GlobalState.PageSize = pageSize;
 
             byte[][] buffers = Enumerable.Range(0, 20).Select(i => Enumerable.Repeat((byte)i, 10 + i * 2).ToArray()).ToArray();
             for (int i = 0; i < buffers.Length; i++)
