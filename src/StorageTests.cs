@@ -47,11 +47,11 @@ internal sealed class StorageTests
             object[] m_fieldValues = { 100L, "First" + i.ToString(), "Last", "M", i };
             oTable.Insert(m_fieldNames, m_fieldValues, out offset);
         }
-        string[] m_fildNames = { "FirstName", "LastName", "Age" };
+        string[] m_updateFieldNames = { "FirstName", "LastName", "Age" };
 
-        // These three values pair by position with m_fildNames: FirstName, LastName, Age.
-        object[] ofildvalues = { "UpdatedFirstName1", "UpdatedLast", 999999 };
-        oTable.UpdateRecord(m_fildNames, ofildvalues, "ID = 100");
+        // These three values pair by position with m_updateFieldNames: FirstName, LastName, Age.
+        object[] m_updateValues = { "UpdatedFirstName1", "UpdatedLast", 999999 };
+        oTable.UpdateRecord(m_updateFieldNames, m_updateValues, "ID = 100");
         List<Row> oRows = oTable.Query();
         for (int i = 0; i < oRows.Count; i++)
         {
@@ -90,9 +90,9 @@ internal sealed class StorageTests
             object[] m_fieldValues = { (long)i, "First" + i.ToString(), "Last", "M", i };
             oTable.Insert(m_fieldNames, m_fieldValues, out offset);
         }
-        string[] m_fildNames = { "FirstName", "LastName", "Age" };
+        string[] m_updateFieldNames = { "FirstName", "LastName", "Age" };
 
-        object[] ofildvalues = { "UpdatedFirstName1", "UpdatedLast", 999999 };
+        object[] m_updateValues = { "UpdatedFirstName1", "UpdatedLast", 999999 };
         Condition[] oConditions = new Condition[2];
         // The two conditions combine with And into the half-open range 50 <= ID < 75. The check in
         // the loop below uses the same bounds.
@@ -100,7 +100,7 @@ internal sealed class StorageTests
         oConditions[1] = new Condition("ID", 75, ConditionOperator.Less);
         // Only FirstName, LastName and Age are written. ID and MiddleName keep their inserted
         // values.
-        oTable.UpdateRecord(m_fildNames, ofildvalues, oConditions, LogicalOperator.And);
+        oTable.UpdateRecord(m_updateFieldNames, m_updateValues, oConditions, LogicalOperator.And);
         List<Row> oRows = oTable.Query();
         for (int i = 0; i < oRows.Count; i++)
         {
@@ -694,7 +694,7 @@ internal sealed class StorageTests
         oTable.Insert(m_fieldNames, m_fieldValues, out offset);
 
         string[] m_strFieldNames = { "ID", "LastName", "Age", "Float" };
-        object[] m_strValues = { 100, "OO LastName", (short)28, (float)34.56 }; ;
+        object[] m_strValues = { 100, "OO LastName", (short)28, (float)34.56 };
         oTable.Insert(m_strFieldNames, m_strValues, out offset);
 
         // Both rows hold ID 100, so the query finds them.
@@ -723,12 +723,12 @@ internal sealed class StorageTests
         // FileShare explicitly.
         Table oTable = new Table(@"C:\testdatabase\Persons.dat");
         List<Field> oHeader = oTable.Header;
-        Field osss = oHeader[0];
-        osss = oHeader[1];
-        osss = oHeader[2];
-        osss = oHeader[3];
-        osss = oHeader[4];
-        osss = oHeader[5];
+        Field oField = oHeader[0];
+        oField = oHeader[1];
+        oField = oHeader[2];
+        oField = oHeader[3];
+        oField = oHeader[4];
+        oField = oHeader[5];
         oTable.Dispose();
     }
 
@@ -739,33 +739,33 @@ internal sealed class StorageTests
     public void CreateTableFromFields()
     {
         List<Field> oFields = new List<Field>();
-        Field osss = null;
-        osss = new Field(DbDataType.Long, @"ID");
-        oFields.Add(osss);
+        Field oField = null;
+        oField = new Field(DbDataType.Long, @"ID");
+        oFields.Add(oField);
 
         // This column is named FirstName but declared DbDataType.Int.
-        osss = new Field(DbDataType.Int, @"FirstName");
-        oFields.Add(osss);
+        oField = new Field(DbDataType.Int, @"FirstName");
+        oFields.Add(oField);
 
-        osss = new Field(DbDataType.String, @"LastName");
-        oFields.Add(osss);
+        oField = new Field(DbDataType.String, @"LastName");
+        oFields.Add(oField);
 
-        osss = new Field(DbDataType.String, @"MiddleName");
-        oFields.Add(osss);
+        oField = new Field(DbDataType.String, @"MiddleName");
+        oFields.Add(oField);
 
-        osss = new Field(DbDataType.Float, @"Float");
-        oFields.Add(osss);
+        oField = new Field(DbDataType.Float, @"Float");
+        oFields.Add(oField);
 
         TableBase.CreateTable(oFields, 1024, @"C:\testdatabase\Persons.dat");
 
         Table oTable = new Table(@"C:\testdatabase\Persons.dat");
 
         List<Field> oHeader = oTable.Header;
-        osss = oHeader[0];
-        osss = oHeader[1];
-        osss = oHeader[2];
-        osss = oHeader[3];
-        osss = oHeader[4];
+        oField = oHeader[0];
+        oField = oHeader[1];
+        oField = oHeader[2];
+        oField = oHeader[3];
+        oField = oHeader[4];
         oTable.Dispose();
     }
 
@@ -1066,9 +1066,9 @@ internal sealed class StorageTests
         oField.Id = 12;
         FieldInstance oFieldInstance = new FieldInstance(oField);
         oFieldInstance.Value = (byte)18;
-        byte[] bytse = oFieldInstance.GetBytes();
+        byte[] bytes = oFieldInstance.GetBytes();
         int referenceIndex;
-        FieldInstance oFieldInstanceRowIdRestored = FieldInstance.Parse(bytse, 0, out referenceIndex);
+        FieldInstance oFieldInstanceRowIdRestored = FieldInstance.Parse(bytes, 0, out referenceIndex);
 
         // The cast checks that Parse restores the value as a boxed byte rather than as a wider
         // type.
@@ -1081,9 +1081,9 @@ internal sealed class StorageTests
         oField.Id = 12;
         FieldInstance oFieldInstance = new FieldInstance(oField);
         oFieldInstance.Value = (sbyte)18;
-        byte[] bytse = oFieldInstance.GetBytes();
+        byte[] bytes = oFieldInstance.GetBytes();
         int pdwStartIndex;
-        FieldInstance oFieldInstanceRowIdRestored = FieldInstance.Parse(bytse, 0, out pdwStartIndex);
+        FieldInstance oFieldInstanceRowIdRestored = FieldInstance.Parse(bytes, 0, out pdwStartIndex);
 
         sbyte restored = (sbyte)oFieldInstanceRowIdRestored.Value;
     }
@@ -1094,9 +1094,9 @@ internal sealed class StorageTests
         oField.Id = 12;
         FieldInstance oFieldInstance = new FieldInstance(oField);
         oFieldInstance.Value = 'b';
-        byte[] bytse = oFieldInstance.GetBytes();
+        byte[] bytes = oFieldInstance.GetBytes();
         int pdwStartIndex;
-        FieldInstance oFieldInstanceRowIdRestored = FieldInstance.Parse(bytse, 0, out pdwStartIndex);
+        FieldInstance oFieldInstanceRowIdRestored = FieldInstance.Parse(bytes, 0, out pdwStartIndex);
 
         char restored = (char)oFieldInstanceRowIdRestored.Value;
     }
@@ -1107,9 +1107,9 @@ internal sealed class StorageTests
         oField.Id = 12;
         FieldInstance oFieldInstance = new FieldInstance(oField);
         oFieldInstance.Value = (short)18;
-        byte[] bytse = oFieldInstance.GetBytes();
+        byte[] bytes = oFieldInstance.GetBytes();
         int pdwStartIndex;
-        FieldInstance oFieldInstanceRowIdRestored = FieldInstance.Parse(bytse, 0, out pdwStartIndex);
+        FieldInstance oFieldInstanceRowIdRestored = FieldInstance.Parse(bytes, 0, out pdwStartIndex);
 
         short restored = (short)oFieldInstanceRowIdRestored.Value;
     }
@@ -1120,9 +1120,9 @@ internal sealed class StorageTests
         oField.Id = 12;
         FieldInstance oFieldInstance = new FieldInstance(oField);
         oFieldInstance.Value = 18;
-        byte[] bytse = oFieldInstance.GetBytes();
+        byte[] bytes = oFieldInstance.GetBytes();
         int pdwStartIndex;
-        FieldInstance oFieldInstanceRowIdRestored = FieldInstance.Parse(bytse, 0, out pdwStartIndex);
+        FieldInstance oFieldInstanceRowIdRestored = FieldInstance.Parse(bytes, 0, out pdwStartIndex);
 
         int restored = (int)oFieldInstanceRowIdRestored.Value;
     }
@@ -1133,9 +1133,9 @@ internal sealed class StorageTests
         oField.Id = 12;
         FieldInstance oFieldInstance = new FieldInstance(oField);
         oFieldInstance.Value = (float)12.12;
-        byte[] bytse = oFieldInstance.GetBytes();
+        byte[] bytes = oFieldInstance.GetBytes();
         int pdwStartIndex;
-        FieldInstance oFieldInstanceRowIdRestored = FieldInstance.Parse(bytse, 0, out pdwStartIndex);
+        FieldInstance oFieldInstanceRowIdRestored = FieldInstance.Parse(bytes, 0, out pdwStartIndex);
 
         float restored = (float)oFieldInstanceRowIdRestored.Value;
     }
@@ -1146,9 +1146,9 @@ internal sealed class StorageTests
         oField.Id = 12;
         FieldInstance oFieldInstance = new FieldInstance(oField);
         oFieldInstance.Value = (long)18;
-        byte[] bytse = oFieldInstance.GetBytes();
+        byte[] bytes = oFieldInstance.GetBytes();
         int pdwStartIndex;
-        FieldInstance oFieldInstanceRowIdRestored = FieldInstance.Parse(bytse, 0, out pdwStartIndex);
+        FieldInstance oFieldInstanceRowIdRestored = FieldInstance.Parse(bytes, 0, out pdwStartIndex);
 
         long restored = (long)oFieldInstanceRowIdRestored.Value;
     }
@@ -1159,9 +1159,9 @@ internal sealed class StorageTests
         oField.Id = 12;
         FieldInstance oFieldInstance = new FieldInstance(oField);
         oFieldInstance.Value = @"OnlineMadhya PradeshBhopal";
-        byte[] bytse = oFieldInstance.GetBytes();
+        byte[] bytes = oFieldInstance.GetBytes();
         int pdwStartIndex;
-        FieldInstance oFieldInstanceRowIdRestored = FieldInstance.Parse(bytse, 0, out pdwStartIndex);
+        FieldInstance oFieldInstanceRowIdRestored = FieldInstance.Parse(bytes, 0, out pdwStartIndex);
 
         string restored = (string)oFieldInstanceRowIdRestored.Value;
     }
@@ -1176,9 +1176,9 @@ internal sealed class StorageTests
         oField.Id = 12;
         FieldInstance oFieldInstance = new FieldInstance(oField);
         oFieldInstance.Value = string.Empty;
-        byte[] bytse = oFieldInstance.GetBytes();
+        byte[] bytes = oFieldInstance.GetBytes();
         int pdwStartIndex;
-        FieldInstance oFieldInstanceRowIdRestored = FieldInstance.Parse(bytse, 0, out pdwStartIndex);
+        FieldInstance oFieldInstanceRowIdRestored = FieldInstance.Parse(bytes, 0, out pdwStartIndex);
 
         string restored = (string)oFieldInstanceRowIdRestored.Value;
     }
@@ -1193,11 +1193,11 @@ internal sealed class StorageTests
         oField.Id = 12;
         FieldInstance oFieldInstance = new FieldInstance(oField);
         oFieldInstance.Value = DateTime.Now;
-        byte[] bytse = oFieldInstance.GetBytes();
+        byte[] bytes = oFieldInstance.GetBytes();
         int pdwStartIndex;
-        FieldInstance oFieldInstanceRowIdRestored = FieldInstance.Parse(bytse, 0, out pdwStartIndex);
-        DateTime restored = (DateTime)oFieldInstance.Value;
-        DateTime some2 = (DateTime)oFieldInstanceRowIdRestored.Value;
+        FieldInstance oFieldInstanceRowIdRestored = FieldInstance.Parse(bytes, 0, out pdwStartIndex);
+        DateTime original = (DateTime)oFieldInstance.Value;
+        DateTime restored = (DateTime)oFieldInstanceRowIdRestored.Value;
     }
 
     public void RoundTripDateTimeField()
@@ -1206,11 +1206,11 @@ internal sealed class StorageTests
         oField.Id = 12;
         FieldInstance oFieldInstance = new FieldInstance(oField);
         oFieldInstance.Value = DateTime.Now;
-        byte[] bytse = oFieldInstance.GetBytes();
+        byte[] bytes = oFieldInstance.GetBytes();
         int pdwStartIndex;
-        FieldInstance oFieldInstanceRowIdRestored = FieldInstance.Parse(bytse, 0, out pdwStartIndex);
-        DateTime restored = (DateTime)oFieldInstance.Value;
-        DateTime some2 = (DateTime)oFieldInstanceRowIdRestored.Value;
+        FieldInstance oFieldInstanceRowIdRestored = FieldInstance.Parse(bytes, 0, out pdwStartIndex);
+        DateTime original = (DateTime)oFieldInstance.Value;
+        DateTime restored = (DateTime)oFieldInstanceRowIdRestored.Value;
     }
 
     #region Supporting Function
