@@ -9,7 +9,6 @@ internal sealed class BPlusTreeBenchmark
 {
     public BPlusTreeBenchmark()
     {
-        ;
     }
 
     public static void TestAscendingInserts()
@@ -51,8 +50,7 @@ internal sealed class BPlusTreeBenchmark
     }
 
     /// <summary>
-    /// Finds the leaf that holds the key, climbs parent links up to the root, and scans the root's
-    /// key slots.
+    /// Finds the leaf that holds the key and climbs parent links up to the root.
     /// </summary>
     private static void BigTimesBalancedTest(BPlusTree<MyInt> bplustree, MyInt content)
     {
@@ -71,14 +69,6 @@ internal sealed class BPlusTreeBenchmark
         while (par != null)
         {
             par = par.Parent;
-        }
-
-        for (int i = 0; i < bplustree.Root.Keys.Length; i++)
-        {
-            if (bplustree.Root.Keys[i] == null)
-            {
-                MyInt key = bplustree.Root.Keys[i];
-            }
         }
     }
 

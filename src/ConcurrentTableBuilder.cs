@@ -14,7 +14,6 @@ internal sealed class ConcurrentTableBuilder
 {
     public ConcurrentTableBuilder()
     {
-        ;
     }
 
 

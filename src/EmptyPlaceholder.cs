@@ -7,6 +7,5 @@ internal sealed class EmptyPlaceholder
 {
     public EmptyPlaceholder()
     {
-        ;
     }
 }

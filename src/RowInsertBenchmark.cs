@@ -12,7 +12,6 @@ internal sealed class RowInsertBenchmark
 {
     public RowInsertBenchmark()
     {
-        ;
     }
 
     public static void RunAll()
@@ -69,7 +68,7 @@ internal sealed class RowInsertBenchmark
             fi = new FieldInstance(field);
             // Only the Int and String columns change with i, so they are what tell one row's
             // buffer from another.
-            fi.Value = (Int32)i;
+            fi.Value = i;
             fis.Add(fi);
 
             field = new Field((FieldBase)StorageTests.FieldBaseByType[DbDataType.Long]);
@@ -117,10 +116,7 @@ internal sealed class RowInsertBenchmark
             // A new MD5 instance is created per row and never disposed, so with 10000 rows this
             // builds up garbage on each pass.
             MD5 md5 = MD5.Create();
-            byte[] hash = md5.ComputeHash(buf);
-            for (int j = 0; j < hash.Length; j++)
-            {
-            }
+            md5.ComputeHash(buf);
 
             // Indexing all nine positions fails on any row that decoded with fewer than nine
             // fields.
@@ -176,7 +172,7 @@ internal sealed class RowInsertBenchmark
             field = new Field((FieldBase)StorageTests.FieldBaseByType[DbDataType.Int]);
             field.Id = 5;
             fi = new FieldInstance(field);
-            fi.Value = (Int32)i;
+            fi.Value = i;
             fis.Add(fi);
 
             field = new Field((FieldBase)StorageTests.FieldBaseByType[DbDataType.Long]);
@@ -216,10 +212,7 @@ internal sealed class RowInsertBenchmark
             byte[] buf = t.GetBinaryBuff(k);
             Row r = Row.FromBinaryBuff(buf);
             MD5 md5 = MD5.Create();
-            byte[] hash = md5.ComputeHash(buf);
-            for (int j = 0; j < hash.Length; j++)
-            {
-            }
+            md5.ComputeHash(buf);
 
             FieldInstance tmp_fi;
             tmp_fi = r[0];
@@ -279,7 +272,7 @@ internal sealed class RowInsertBenchmark
             field = new Field((FieldBase)StorageTests.FieldBaseByType[DbDataType.Int]);
             field.Id = 5;
             fi = new FieldInstance(field);
-            fi.Value = (Int32)i;
+            fi.Value = i;
             fis.Add(fi);
 
             field = new Field((FieldBase)StorageTests.FieldBaseByType[DbDataType.Long]);
@@ -352,23 +345,7 @@ internal sealed class RowInsertBenchmark
             byte[] buf = t.GetBinaryBuff(k);
             Row r = Row.FromBinaryBuff(buf);
             MD5 md5 = MD5.Create();
-            byte[] hash = md5.ComputeHash(buf);
-            // The three rewritten keys get their own cases so that their hashes, which differ from
-            // the originally inserted buffers, are handled apart from the rest.
-            switch (k)
-            {
-                case 1000:
-                    break;
-                case 2000:
-                    break;
-                case 3000:
-                    break;
-                default:
-                    for (int j = 0; j < hash.Length; j++)
-                    {
-                    }
-                    break;
-            }
+            md5.ComputeHash(buf);
 
             FieldInstance tmp_fi;
             tmp_fi = r[0];

@@ -9,7 +9,6 @@ internal sealed class SortingTests
 {
     public SortingTests()
     {
-        ;
     }
 
     public static void RunSortTests()
@@ -43,7 +42,7 @@ internal sealed class SortingTests
         LongSortKey[] longs = new LongSortKey[10];
         for (int i = 10; i > 0; i--)
         {
-            longs[i - 1] = new LongSortKey((long)(10 - i));
+            longs[i - 1] = new LongSortKey(10 - i);
         }
 
         Array.Sort<LongSortKey>(longs);
@@ -52,7 +51,7 @@ internal sealed class SortingTests
         {
             if ((i % 2) == 0)
             {
-                longs[i - 1] = new LongSortKey((long)(10 - i));
+                longs[i - 1] = new LongSortKey(10 - i);
             }
             else
             {

@@ -722,8 +722,7 @@ namespace NetSQL
                 {
                     // Every conversion or cast failure becomes a MyDbException, with the original
                     // kept as the inner exception.
-                    MyDbException myDbEx = new MyDbException(e.Message, e);
-                    throw myDbEx;
+                    throw new MyDbException(e.Message, e);
                 }
 
                 cond.Result = res;
@@ -891,8 +890,6 @@ namespace NetSQL
 
                     if (field.Type == DbDataType.String)
                     {
-                        subOperator.Replace("'", string.Empty);
-
                         // Only one quote is removed from each end, after trimming. Other quotes
                         // are doubled by EscapeLiteral.
                         if (subOperator[0] == '\'')

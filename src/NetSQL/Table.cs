@@ -673,7 +673,7 @@ namespace NetSQL
                 if ((mFs.Length - 1024) % RecordSize == 0)
                     nextRecNo = (mFs.Length - 1024) / RecordSize;
                 else
-                    nextRecNo = (int)((mFs.Length - 1024) / RecordSize) + 1;
+                    nextRecNo = (mFs.Length - 1024) / RecordSize + 1;
 
                 // RecNo is always set from the slot position, overwriting any value the caller
                 // gave, so a record's number equals its slot index.
@@ -763,7 +763,6 @@ namespace NetSQL
 
                     if (!bRetVal)
                     {
-                        bRetVal = false;
                         return 0;
                     }
 
@@ -865,7 +864,6 @@ namespace NetSQL
                         if (!bRetVal)
                         {
                             Logger.Log("谨慎：无法更新此记录：{0}", r.ToString());
-                            bRetVal = false;
                             return retVal;
                         }
 
@@ -898,8 +896,6 @@ namespace NetSQL
             long recordStartAddr = 1024;
             long fileLength = mFs.Length;
 
-            Hashtable htblCond = new Hashtable();
-            Row r0 = new Row(Header);
             Hashtable htbl = new Hashtable();
 
             { 
@@ -999,7 +995,6 @@ namespace NetSQL
                             if (!bRetVal)
                             {
                                 Logger.Log("谨慎：无法更新此记录：{0}", r.ToString());
-                                bRetVal = false;
                                 return retVal;
                             }
 
@@ -1018,7 +1013,6 @@ namespace NetSQL
                     }
                 }
 
-                htblCond.Clear();
                 mFs.Flush();
             }
 
@@ -1213,11 +1207,6 @@ namespace NetSQL
                     //符合条件，更新该字段值：
                     fi.Value = fv;
                 }
-            }
-
-            if (!bRetVal)
-            {
-                bRetVal = false;
             }
 
             return bRetVal;

@@ -26,8 +26,6 @@ namespace NetSQL
                 return string.Compare(at, bt, true);
             }
 
-            var type = a.GetType();
-
             return 0;
         }
 
