@@ -29,7 +29,7 @@ namespace NetSQL
         /// These characters end a column name or an unquoted value. Quotes and commas are absent,
         /// so "a='x y'" splits only at '=' and the quoted branch reads the rest.
         /// </summary>
-        private static char[] k_ConditionDelimiters = { ' ', '\t', '=', '!', '>', '<', ')', '(' };
+        internal static char[] k_ConditionDelimiters = { ' ', '\t', '=', '!', '>', '<', ')', '(' };
         /// <summary>
         /// Splits an in-list at the commas that stand outside quotes, so 'a,b' stays one item.
         /// </summary>

@@ -83,7 +83,7 @@ namespace NetSQL
 
             bool like = ReadWord("UPPER(");
             int start = m_Pos;
-            m_Pos = m_Text.IndexOfAny(new char[] { ' ', '\t', '=', '!', '>', '<', ')', '(' }, m_Pos);
+            m_Pos = m_Text.IndexOfAny(Condition.k_ConditionDelimiters, m_Pos);
             if (m_Pos < 0)
             {
                 m_Pos = m_Text.Length;
