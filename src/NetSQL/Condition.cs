@@ -959,7 +959,7 @@ namespace NetSQL
                         }
 
                         string format = "UPPER({0}) {1} '{2}'";
-                        retValue = string.Format(format, cond.FieldName.ToUpper(), oper, EscapeLiteral(strVal.ToString().ToUpper()));
+                        retValue = string.Format(format, cond.FieldName.ToUpper(), oper, EscapeLiteral(strVal.ToUpper()));
                     }
                 }
                 else

@@ -340,7 +340,6 @@ namespace NetSQL
         public Row GetRecord(long recordNo)
         {
             long addr = 1024;
-            long n = mFs.Length;
 
             Hashtable htbl = new Hashtable();
 

@@ -119,15 +119,14 @@ namespace NetSQL
         /// </summary>
         void InsertIntoLeaf(KeyNode<Type> leaf, Type data)
         {
-            var currentLeaf = leaf;
-            var blankIndex = GetBlankRowIndex(currentLeaf.Keys);
+            var blankIndex = GetBlankRowIndex(leaf.Keys);
 
             if (blankIndex >= 0)
             {
-                currentLeaf.Keys[blankIndex] = data;
+                leaf.Keys[blankIndex] = data;
                 // SortArray needs at least one non-null entry. Here there is always one, because
                 // data was just stored.
-                SortArray(currentLeaf.Keys);
+                SortArray(leaf.Keys);
                 return;
             }
 
@@ -151,11 +150,11 @@ namespace NetSQL
                 // With the example above, the left leaf keeps a,b,c, and slot 3 is cleared.
                 if (i < 3)
                 {
-                    currentLeaf.Keys[i] = tempArray[i];
+                    leaf.Keys[i] = tempArray[i];
                 }
                 else
                 {
-                    currentLeaf.Keys[i] = default;
+                    leaf.Keys[i] = default;
                 }
             }
 
@@ -385,7 +384,6 @@ namespace NetSQL
 
             if (success)
             {
-                var parent = node.Parent;
                 KeyNode<Type> leftSibling = null;
                 KeyNode<Type> rightSibling = null;
 
